@@ -1,0 +1,2 @@
+namespace LRUS;
+static class Program{[STAThread]static void Main(string[] args){using var instance=new Mutex(true,@"Local\LRUS.Updater.Window",out var first);if(!first)return;ApplicationConfiguration.Initialize();using var form=new LauncherForm();if(args.Contains("--preview")){form.Shown+=async(_,_)=>{await form.NewsLoaded;using var image=new Bitmap(form.Width,form.Height);form.DrawToBitmap(image,new Rectangle(Point.Empty,image.Size));image.Save(Path.Combine(AppContext.BaseDirectory,"preview.png"));form.Close();};}Application.Run(form);}}
