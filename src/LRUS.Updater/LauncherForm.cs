@@ -66,8 +66,8 @@ internal sealed class LauncherForm : Form
         Controls.AddRange([update, close, read, launch, log, startup, folder]);
 
         var options = LauncherOptions.Load(OptionsFile);
-        gameBar = new() { Text = "Функция Game Bar", ForeColor = Gold, BackColor = Ink, FlatStyle = FlatStyle.Flat, Checked = options.GameBar, AutoCheck = !preview };
-        trayOption = new() { Text = "Значок в трее", ForeColor = Gold, BackColor = Ink, FlatStyle = FlatStyle.Flat, Checked = options.Tray, AutoCheck = !preview };
+        gameBar = new() { Text = "Функция Game Bar", ForeColor = Gold, BackColor = Ink, Font = new("Segoe UI", 8), FlatStyle = FlatStyle.Flat, Checked = options.GameBar, AutoCheck = !preview };
+        trayOption = new() { Text = "Значок в трее", ForeColor = Gold, BackColor = Ink, Font = new("Segoe UI", 8), FlatStyle = FlatStyle.Flat, Checked = options.Tray, AutoCheck = !preview };
         gameBar.CheckedChanged += async (_, _) => await OptionsChanged();
         trayOption.CheckedChanged += async (_, _) => await OptionsChanged();
         Controls.AddRange([gameBar, trayOption]);
@@ -81,7 +81,7 @@ internal sealed class LauncherForm : Form
             else if (audioWaitStarted != default) audioTimer.Start();
         };
         startup.AutoSize = false; ClientSizeChanged += (_, _) => LayoutDesign();
-        DpiChanged += (_, e) => FitToScreen(Screen.FromRectangle(e.SuggestedRectangle), e.DeviceDpiNew);
+        if (Type.GetType("Mono.Runtime") is null) WatchDpi();
         startup.AutoCheck = !Environment.GetCommandLineArgs().Contains("--preview");
         audioTimer.Tick += (_, _) => RefreshAudioProgress();
         startup.CheckedChanged += (_, _) =>
@@ -129,7 +129,7 @@ internal sealed class LauncherForm : Form
         log.Click += (_, _) => { WriteLog("Открытие лога."); Open(Path.Combine(Data, "updater.log")); };
         Shown += async (_, _) =>
         {
-            FitToScreen(Screen.FromControl(this), DeviceDpi);
+            FitToScreen(Screen.FromControl(this), Type.GetType("Mono.Runtime") is null ? CurrentDpi() : 96);
             var news = LoadNews();
             if (!Environment.GetCommandLineArgs().Contains("--preview"))
             {
@@ -166,7 +166,7 @@ internal sealed class LauncherForm : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = "Выберите папку AddOns игры ESO. В ней будут LocalizatorRUS и LibAddonMenu-2.0.",
-            UseDescriptionForTitle = true, SelectedPath = addonsRoot, ShowNewFolderButton = true
+            SelectedPath = addonsRoot, ShowNewFolderButton = true
         };
         if (dialog.ShowDialog(this) != DialogResult.OK) return false;
         try
@@ -180,6 +180,8 @@ internal sealed class LauncherForm : Form
         }
         catch (Exception ex) { MessageBox.Show(this, ex.Message, "Папка установки"); return false; }
     }
+    private void WatchDpi() => DpiChanged += (_, e) => FitToScreen(Screen.FromRectangle(e.SuggestedRectangle), e.DeviceDpiNew);
+    private int CurrentDpi() => DeviceDpi;
     private float DesignScale => Math.Min(ClientSize.Width / 1080f, ClientSize.Height / 360f);
 
     private void FitToScreen(Screen screen, int dpi)

@@ -30,7 +30,7 @@ public sealed class UpdateService
         using var response = await Http.GetAsync(ManifestUrl,
             HttpCompletionOption.ResponseHeadersRead, token);
         response.EnsureSuccessStatusCode();
-        await using var stream = await response.Content.ReadAsStreamAsync(token);
+        using var stream = await response.Content.ReadAsStreamAsync(token);
 
         var manifest = await JsonSerializer.DeserializeAsync<UpdateManifest>(stream,
             new JsonSerializerOptions { PropertyNameCaseInsensitive = true },
@@ -78,7 +78,7 @@ public sealed class UpdateService
         {
             await DownloadAsync(manifest, zipPath, progress, token);
             progress?.Report(new UpdateProgress("Проверка целостности архива…", 73));
-            await using (var stream = File.OpenRead(zipPath))
+            using (var stream = File.OpenRead(zipPath))
             {
                 var hash = Convert.ToHexString(await SHA256.HashDataAsync(stream, token));
                 if (!hash.Equals(manifest.Sha256, StringComparison.OrdinalIgnoreCase))
@@ -117,8 +117,8 @@ public sealed class UpdateService
         response.EnsureSuccessStatusCode();
         var total = response.Content.Headers.ContentLength ?? manifest.Size;
 
-        await using var source = await response.Content.ReadAsStreamAsync(token);
-        await using var target = new FileStream(destination, FileMode.CreateNew,
+        using var source = await response.Content.ReadAsStreamAsync(token);
+        using var target = new FileStream(destination, FileMode.CreateNew,
             FileAccess.Write, FileShare.None, 1024 * 1024, true);
         var buffer = new byte[1024 * 1024];
         long received = 0;

@@ -1,0 +1,2 @@
+namespace LRUS;
+static class ApplicationConfiguration{internal static void Initialize(){Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);}}
