@@ -76,13 +76,12 @@ internal sealed class LauncherForm : Form
         {
             if (busy) return;
             audioTimer.Stop();
-            var selected = ChooseFolder();
-            if (selected) await UpdateAndLaunch();
+            if (ChooseFolder()) await UpdateAndLaunch();
             else if (audioWaitStarted != default) audioTimer.Start();
         };
         startup.AutoSize = false; ClientSizeChanged += (_, _) => LayoutDesign();
         if (Type.GetType("Mono.Runtime") is null) WatchDpi();
-        startup.AutoCheck = !Environment.GetCommandLineArgs().Contains("--preview");
+        startup.AutoCheck = !preview;
         audioTimer.Tick += (_, _) => RefreshAudioProgress();
         startup.CheckedChanged += (_, _) =>
         {
@@ -105,7 +104,7 @@ internal sealed class LauncherForm : Form
         update.Visible = launch.Visible = log.Visible = false;
         read.FlatAppearance.BorderSize = 1;
         startup.FlatStyle = FlatStyle.Flat;
-        startup.BackColor = Color.FromArgb(17, 18, 20);
+        startup.BackColor = Ink;
         close.FlatAppearance.BorderSize = 0;
         close.Text = "";
         close.Paint += (_, e) =>
@@ -131,7 +130,7 @@ internal sealed class LauncherForm : Form
         {
             FitToScreen(Screen.FromControl(this), Type.GetType("Mono.Runtime") is null ? CurrentDpi() : 96);
             var news = LoadNews();
-            if (!Environment.GetCommandLineArgs().Contains("--preview"))
+            if (!preview)
             {
                 InitializeStartup();
                 if (File.Exists(LocationFile) || ChooseFolder()) await UpdateAndLaunch();
@@ -311,7 +310,7 @@ internal sealed class LauncherForm : Form
         }
         using var veil = new LinearGradientBrush(area, Color.FromArgb(232, 8, 9, 11), Color.FromArgb(15, 8, 9, 11), 0f);
         g.FillRectangle(veil, area);
-        using var panel = new SolidBrush(Color.FromArgb(17, 18, 20)); g.FillRectangle(panel, 0, 300, 1080, 60);
+        using var panel = new SolidBrush(Ink); g.FillRectangle(panel, 0, 300, 1080, 60);
         using var frame = new Pen(Color.FromArgb(108, 94, 63)); g.DrawRectangle(frame, .5f, .5f, 1079, 359);
         using var line = new LinearGradientBrush(new Rectangle(0, 299, 1080, 1), Color.FromArgb(115, 99, 64), Color.FromArgb(35, 34, 29), 0f);
         g.FillRectangle(line, 1, 299, 1078, 1);
