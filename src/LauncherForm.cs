@@ -31,7 +31,7 @@ internal sealed class LauncherForm : Form
     private string summary = "Русская локализация и озвучка The Elder Scrolls Online.";
     private string date = "НОВОСТИ ПРОЕКТА";
     private string status = "Готов к проверке обновлений";
-    private int downloaded, installed;
+    private int updatePercent, audioPercent;
     private bool busy;
     private bool websiteOpened;
     private readonly System.Windows.Forms.Timer audioTimer = new() { Interval = 500 };
@@ -323,11 +323,11 @@ internal sealed class LauncherForm : Form
         g.DrawString(date.ToUpperInvariant(), eyebrow, gold, new RectangleF(40, 35, 560, 20), format);
         g.DrawString(title, headline, text, new RectangleF(38, 68, 425, 84), format);
         g.DrawString(summary, body, text, new RectangleF(40, 162, 400, 80), format);
-        using var update = new SolidBrush(Color.FromArgb(238, 14, 15, 18)); g.FillRectangle(update, 732, 174, 308, 110);
+        using var updateBox = new SolidBrush(Color.FromArgb(238, 14, 15, 18)); g.FillRectangle(updateBox, 732, 174, 308, 110);
         using var updateLine = new Pen(Color.FromArgb(77, 70, 52)); g.DrawRectangle(updateLine, 732, 174, 308, 110);
         g.DrawString(status, eyebrow, text, new RectangleF(748, 186, 276, 29), format);
-        DrawBar(g, 236, downloaded, "Обновление мода", eyebrow);
-        DrawBar(g, 269, installed, audioLabel, eyebrow);
+        DrawBar(g, 236, updatePercent, "Обновление мода", eyebrow);
+        DrawBar(g, 269, audioPercent, audioLabel, eyebrow);
         g.Restore(state);
     }
 
@@ -355,7 +355,7 @@ internal sealed class LauncherForm : Form
 
         busy = true; trayOption.Enabled = gameBar.Enabled = folder.Enabled = update.Enabled = launch.Enabled = false;
         update.Visible = launch.Visible = log.Visible = false;
-        status = "Проверяем версию…"; downloaded = installed = 0; Invalidate();
+        status = "Проверяем версию…"; updatePercent = audioPercent = 0; Invalidate();
         var completed = false;
         try
         {
@@ -370,7 +370,7 @@ internal sealed class LauncherForm : Form
                 var progress = new Progress<UpdateProgress>(p =>
                 {
                     if (IsDisposed || !busy) return;
-                    status = p.Message; downloaded = Math.Clamp(p.Percent, 0, 100); Invalidate();
+                    status = p.Message; updatePercent = Math.Clamp(p.Percent, 0, 100); Invalidate();
                 });
                 await updater.InstallAsync(latest, Addon, progress, closing.Token, async () =>
                 {
@@ -390,7 +390,7 @@ internal sealed class LauncherForm : Form
             }
             else WriteLog("LibAddonMenu-2.0 уже установлен; файлы не изменены.");
 
-            downloaded = 100; installed = 0; status = "Запускаем загрузку реплик…"; Invalidate();
+            updatePercent = 100; audioPercent = 0; status = "Запускаем загрузку реплик…"; Invalidate();
             await Task.Delay(700, closing.Token);
             completed = true;
         }
@@ -442,7 +442,7 @@ internal sealed class LauncherForm : Form
                 if (p == null) throw new IOException("Не удалось запустить приложение мода.");
             }
             update.Visible = launch.Visible = log.Visible = false;
-            downloaded = 100; installed = 0; audioLabel = "Реплики"; audioFinished = null;
+            updatePercent = 100; audioPercent = 0; audioLabel = "Реплики"; audioFinished = null;
             status = "Ожидаем данные о загрузке реплик…";
             audioTimer.Start();
             Invalidate();
@@ -475,7 +475,7 @@ internal sealed class LauncherForm : Form
             if (File.Exists(progress) && File.GetLastWriteTimeUtc(progress) >= audioNotBefore)
             {
                 var snapshot = AudioProgressSnapshot.Parse(File.ReadAllText(progress));
-                installed = snapshot.Percent;
+                audioPercent = snapshot.Percent;
                 audioLabel = snapshot.Total > 0 ? $"Реплики {snapshot.Current:N0}/{snapshot.Total:N0}" : "Реплики";
                 status = snapshot.Label;
                 if (snapshot.Complete) { status = "Реплики загружены. Озвучка работает."; audioFinished = DateTime.UtcNow.AddSeconds(1); }

@@ -224,9 +224,9 @@ public sealed class UpdateService
 
     private static string SafeTarget(string root, string relative)
     {
-        var base_ = Path.GetFullPath(root) + Path.DirectorySeparatorChar;
+        var prefix = Path.GetFullPath(root) + Path.DirectorySeparatorChar;
         var target = Path.GetFullPath(Path.Combine(root, relative));
-        if (!target.StartsWith(base_, StringComparison.OrdinalIgnoreCase))
+        if (!target.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Недопустимый путь файла обновления.");
         return target;
     }
